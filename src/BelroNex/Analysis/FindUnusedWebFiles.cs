@@ -1,0 +1,229 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using BelroNex.Context;
+
+namespace BelroNex.Analysis
+{
+    public class FindUnusedWebFiles
+    {
+        public delegate void FileCompareEventHandler(string filename);
+
+        public List<CFile> m_cfilesToParse = new List<CFile>();
+        public ConcurrentDictionary<string, CFile> m_cfilesToFind = new ConcurrentDictionary<string, CFile>();
+        public ConcurrentDictionary<string, string> m_cfilesAssociation = new ConcurrentDictionary<string, string>(StringComparer.Ordinal);
+        public int m_countautodeletefolders;
+        public int m_countautodeletefiles;
+
+        public event FileCompareEventHandler FileCompareEvent;
+
+        private readonly string m_webPath;
+        private readonly CancellationTokenSource m_cancellation = new CancellationTokenSource();
+
+        private readonly object m_cfilesToFindLock = new object();
+
+        public FindUnusedWebFiles(string webPath)
+        {
+            m_webPath = webPath;
+        }
+
+        private void TraverseFolders(DirectoryInfo startdir)
+        {
+            if (!startdir.Exists)
+                return;
+
+            if (startdir.FullName == m_webPath + "wc-jquery")
+                return;
+            if (startdir.FullName == m_webPath + "wc-jqueryMobile")
+                return;
+            if (startdir.FullName == m_webPath + "admin")
+                return;
+
+            var needParsing = startdir.FullName == m_webPath + "jquery" || startdir.FullName == m_webPath + "jqueryMobile";
+
+            foreach (FileInfo g in startdir.GetFiles())
+            {
+                if (g.Name == "lmplayer.swf" || g.Name == "sitemap.xml")
+                    continue;
+
+                CFile cf = new CFile { Name = g.Name };
+
+                try
+                {
+                    // Association management, case-insensitive
+                    if (cf.Name.IndexOf("_lmresized_", StringComparison.OrdinalIgnoreCase) >= 0)
+                    {
+                        // IndexOf is case-insensitive here to find the token
+                        int pos = cf.Name.ToLowerInvariant().IndexOf("_lmresized_", StringComparison.OrdinalIgnoreCase);
+                        if (pos >= 0)
+                        {
+                            var existingName = cf.Name.Substring(0, pos) + g.Extension;
+                            m_cfilesAssociation.TryAdd(cf.Name, existingName);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    CoreCtx.DebugLog("TraverseFolders " + g.FullName + " " + ex);
+                }
+
+                cf.Filename = g.FullName;
+                var ext = g.Extension.ToLowerInvariant();
+                switch (ext)
+                {
+                    case ".css":
+                    case ".js":
+                    case ".xml":
+                    case ".blog":
+                        m_cfilesToFind.TryAdd(cf.Filename, cf);
+                        if (!needParsing)
+                            m_cfilesToParse.Add(cf);
+                        break;
+
+                    case ".htm":
+                    case ".html":
+                    case ".asp":
+                    case ".php":
+                        m_cfilesToParse.Add(cf);
+                        break;
+
+                    default:
+                        m_cfilesToFind.TryAdd(cf.Filename, cf);
+                        break;
+                }
+            }
+
+            foreach (DirectoryInfo di in startdir.GetDirectories())
+                TraverseFolders(di);
+        }
+
+        public bool IsCancelled { get; set; }
+
+        private async Task CheckFile(string fileName)
+        {
+            if (m_cancellation.IsCancellationRequested)
+                return;
+
+            string fileContent;
+            try
+            {
+                using (var ficIn = new StreamReader(fileName, Encoding.UTF8))
+                    fileContent = await ficIn.ReadToEndAsync();
+            }
+            catch (Exception ex)
+            {
+                CoreCtx.DebugLog("CheckFile " + fileName + " " + ex);
+                return;
+            }
+
+            // Take a snapshot of current candidates
+            List<CFile> cfilesToFindSnapshot;
+            lock (m_cfilesToFindLock)
+            {
+                cfilesToFindSnapshot = m_cfilesToFind.Values.ToList();
+            }
+
+            foreach (var cFind in cfilesToFindSnapshot)
+            {
+                if (m_cancellation.IsCancellationRequested)
+                    return;
+
+                var fileForSearch = cFind.Name;
+                if (cFind.Filename != fileName && fileContent.IndexOf(fileForSearch, StringComparison.OrdinalIgnoreCase) >= 0)
+                {
+                    // Remove from candidate dict safely using TryRemove
+                    m_cfilesToFind.TryRemove(cFind.Filename, out _);
+
+                    // Association handling (_LMResized_ vs no underscore)
+                    if (m_cfilesAssociation.TryRemove(fileForSearch, out var associatedBase))
+                    {
+                        // Remove the counterpart file name entry
+                        m_cfilesToFind.TryRemove(cFind.Filename.Replace(fileForSearch, associatedBase), out _);
+                    }
+                }
+            }
+
+            FileCompareEvent?.Invoke(fileName);
+        }
+
+        public int GetCount()
+        {
+            return m_cfilesToParse.Count;
+        }
+
+        public void CleanEmptyFolders()
+        {
+            m_countautodeletefolders = 0;
+            DirectoryInfo di = new DirectoryInfo(m_webPath);
+            CleanEmptyFolders2(di);
+        }
+
+        private void CleanEmptyFolders2(DirectoryInfo startdir)
+        {
+            var files = startdir.GetFiles();
+            var dirs = startdir.GetDirectories();
+
+            if (files.Length == 0 && dirs.Length == 0)
+            {
+                try
+                {
+                    m_countautodeletefolders++;
+                    startdir.Delete();
+                }
+                catch (Exception ex)
+                {
+                    CoreCtx.DebugLog("CleanEmptyFolders2 " + startdir.FullName + " " + ex);
+                }
+            }
+
+            foreach (DirectoryInfo di in dirs)
+                CleanEmptyFolders2(di);
+        }
+
+        public void MountList()
+        {
+            m_cfilesToParse.Clear();
+            m_cfilesToFind.Clear();
+            DirectoryInfo startdir = new DirectoryInfo(m_webPath);
+            TraverseFolders(startdir);
+        }
+
+        public async Task CheckList()
+        {
+            var tasks = new List<Task>();
+            foreach (var item in m_cfilesToParse)
+            {
+                if (m_cancellation.IsCancellationRequested)
+                    break;
+
+                // Concurrency: all parallel tasks will compare with the same candidates
+                tasks.Add(CheckFile(item.Filename));
+            }
+
+            await Task.WhenAll(tasks);
+        }
+
+        public void Cancel()
+        {
+            IsCancelled = true;
+            m_cancellation.Cancel();
+        }
+
+        public class CFile
+        {
+            public string Name { get; set; }
+            public string Filename { get; set; }
+            public string Title { get; set; }
+
+            public override string ToString()
+            {
+                return string.IsNullOrEmpty(Title) ? Name : Title;
+            }
+        }
+    }
+}

@@ -1,0 +1,86 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using System.Runtime.InteropServices;
+
+namespace BelroNex
+{
+    public class ButExtender
+    {
+        [DllImport("user32.dll", EntryPoint = "GetFocus")]
+        private static extern IntPtr GetFocus();
+
+        private Button _but;
+        private Bitmap _bmpdisable;
+        private bool _mouseover;
+
+        public ButExtender(Button b)
+        {
+            _but = b;
+            _but.Paint += But_Paint;
+            _but.MouseEnter += But_MouseEnter;
+            _but.MouseLeave += But_MouseLeave;
+        }
+
+        private void CreateBitmapDisable(Image img)
+        {
+            _bmpdisable = new Bitmap(img);
+            for (int i = 0; i < _bmpdisable.Width; i++)
+            {
+                for (int j = 0; j < _bmpdisable.Height; j++)
+                {
+                    Color c = _bmpdisable.GetPixel(i, j);
+                    if (c.A != 0)
+                    {
+                        int advg = (int)(c.R * 54d / 255d + c.G * 66d / 255d + c.B * 9d / 255d + 97d);
+                        c = Color.FromArgb(advg, advg, advg);
+                        _bmpdisable.SetPixel(i, j, c);
+                    }
+                }
+            }
+        }
+
+        private void But_Paint(object sender, PaintEventArgs e)
+        {
+            if (_but.ImageList == null || _but.ImageIndex == -1)
+                return;
+
+            Color background = Color.FromArgb(
+                SystemColors.Control.R - 15,
+                SystemColors.Control.G - 15,
+                SystemColors.Control.B - 15);
+
+            e.Graphics.Clear(SystemColors.Control);
+            if (_mouseover)
+                e.Graphics.FillRectangle(new SolidBrush(background), 1, 1, 19, 19);
+
+            if (!_but.Enabled)
+            {
+                if (_bmpdisable == null)
+                    CreateBitmapDisable(_but.ImageList.Images[_but.ImageIndex]);
+                e.Graphics.DrawImage(_bmpdisable, 2, 2);
+            }
+            else
+            {
+                e.Graphics.DrawImage(_but.ImageList.Images[_but.ImageIndex], 2, 2);
+            }
+
+            if (GetFocus() == _but.Handle)
+            {
+                e.Graphics.DrawRectangle(SystemPens.ControlDark, 1, 1, 19, 19);
+            }
+        }
+
+        private void But_MouseEnter(object sender, EventArgs e)
+        {
+            _mouseover = true;
+            _but.Invalidate();
+        }
+
+        private void But_MouseLeave(object sender, EventArgs e)
+        {
+            _mouseover = false;
+            _but.Invalidate();
+        }
+    }
+}

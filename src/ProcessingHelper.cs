@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Timer = System.Timers.Timer;
 
-namespace BelroNex
+namespace BelroNex.Helpers
 {
     public class ProcessingHelper
     {

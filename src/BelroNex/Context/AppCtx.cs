@@ -44,7 +44,7 @@ namespace BelroNex.Context
             Lang = lang;
             Config = config;
 
-            TaskManager = new KeyedTaskManager(maxConcurrent: 8, debounceMs: 200);
+            TaskManager = new KeyedTaskManager(maxGlobalParallelism: 8, countsChangedMinIntervalMs: 200);
 
             _globalKernel = new LMHypKernelWrp11.CLMKernel();
             _globalKernel.DllInit();

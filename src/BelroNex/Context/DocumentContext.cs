@@ -50,6 +50,7 @@ namespace BelroNex.Context
 		/// </summary>
 		public void SetContextMenuResetEnabled(bool resetEnabled)
 		{
+			_formDocument?.SetContextMenuResetEnabled(resetEnabled);
 		}
 
 		//Private

@@ -86,7 +86,7 @@ namespace BelroNex.Context.Pages
                 fic.Read(file, 0, longueur);
                 using (var memstream = new System.IO.MemoryStream(file))
                 {
-                    m_bmp = new Bitmap(memstream);
+                    m_bmp = (Bitmap)Image.FromStream(memstream); // unlike new Bitmap, throws under mono too on an unknown format
                 }
             }
         }

@@ -12,7 +12,7 @@ namespace BelroNex
 	{
 		//Private members
 
-		private static readonly string _executablePath = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+		private static readonly string _executablePath = Application.ExecutablePath;
 
 		private static readonly string _appFolder = new FileInfo(_executablePath).DirectoryName;
 

@@ -22,6 +22,19 @@ namespace BelroNex.Tests
 		public readonly List<Exception> Errors = new List<Exception>();
 		public readonly Window Form = new Window();
 
+		/// <summary>Starts the library as an app does: product identity, licence, settings, app context</summary>
+		public static void StartApp(bool mobile = false)
+		{
+			CoreCtx.Initialize(mobile, typeof(CoreCtx).Assembly);
+			CoreCtx.SetLicense(new CLMLicence());
+			if (AppCtx.TaskManager == null)
+				AppCtx.Initialize("en-US", ConfigFile.Read());
+		}
+
+		/// <summary>Waits for the app's task queue to run dry</summary>
+		public static void WaitForTasks() =>
+			Xunit.Assert.True(System.Threading.SpinWait.SpinUntil(() => AppCtx.TaskManager.Queued + AppCtx.TaskManager.Running == 0, 10000));
+
 		public Site()
 		{
 			Directory.CreateDirectory(Web);

@@ -7,9 +7,6 @@ namespace BelroNex
 {
     public class ButExtender
     {
-        [DllImport("user32.dll", EntryPoint = "GetFocus")]
-        private static extern IntPtr GetFocus();
-
         private Button _but;
         private Bitmap _bmpdisable;
         private bool _mouseover;
@@ -65,7 +62,7 @@ namespace BelroNex
                 e.Graphics.DrawImage(_but.ImageList.Images[_but.ImageIndex], 2, 2);
             }
 
-            if (GetFocus() == _but.Handle)
+            if (_but.Focused)
             {
                 e.Graphics.DrawRectangle(SystemPens.ControlDark, 1, 1, 19, 19);
             }

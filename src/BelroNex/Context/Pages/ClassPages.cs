@@ -218,6 +218,7 @@ namespace BelroNex.Context.Pages
                 return;
             }
 
+            pi.LastWriteTime = fi.LastWriteTime;
             pi.m_logicalname = await GetLogicalPageName(pi.m_physiquename).ConfigureAwait(false);
             pi.m_thumbnail = "";
 

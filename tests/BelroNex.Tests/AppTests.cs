@@ -1,9 +1,13 @@
 using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using BelroNex.Context;
 using LMHypAppWRP11;
+using Microsoft.CSharp;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -26,6 +30,86 @@ namespace BelroNex.Tests
 			Assert.Equal("", CoreCtx.BetaSuffix);
 			Assert.Equal("WebCreator", CoreCtx.ResManApp.GetString("RES_APPNAME"));
 			Assert.Equal("Production", CoreCtx.ResManString.GetString("RES_ENVIRONMENT"));
+
+			CoreCtx.ForceVersionTag("BETA3");
+			Assert.Equal("BETA3", CoreCtx.VersionTag);
+		}
+
+		[Fact]
+		public void BetaBuildGetsSuffixAndTag()
+		{
+			var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "beta-app.exe");
+			var source = "[assembly: System.Reflection.AssemblyInformationalVersion(\"8.0.1 BETA #12\")]\n" +
+				"class App { static void Main() { BelroNex.CoreCtx.Initialize(false, typeof(BelroNex.CoreCtx).Assembly); " +
+				"System.Console.Write(BelroNex.CoreCtx.ProductVersion + \"|\" + BelroNex.CoreCtx.BetaSuffix + \"|\" + BelroNex.CoreCtx.VersionTag); } }";
+			var compiled = new CSharpCodeProvider().CompileAssemblyFromSource(
+				new CompilerParameters(new[] { typeof(CoreCtx).Assembly.Location }, exe) { GenerateExecutable = true }, source);
+			Assert.Empty(compiled.Errors);
+			try
+			{
+				var app = Process.Start(new ProcessStartInfo("mono", exe) { RedirectStandardOutput = true, UseShellExecute = false });
+				var output = app.StandardOutput.ReadToEnd();
+				app.WaitForExit();
+
+				Assert.Equal("8.0.1 BETA #12 BETA [12]| BETA [12]|BETA12", output);
+			}
+			finally
+			{
+				File.Delete(exe);
+			}
+		}
+
+		[Fact]
+		public void LicenceServerStandInRefuses()
+		{
+			CoreCtx.SetLicense(null);
+			Assert.False(CoreCtx.LicenseIsValid);
+			Assert.Null(CoreCtx.BatchNumber);
+
+			CoreCtx.SetLicense(new CLMLicence());
+			Assert.False(CoreCtx.LicenseIsValid);
+			Assert.Equal("", CoreCtx.SerialNumber);
+			Assert.Equal("", CoreCtx.ActivationKey);
+			Assert.Equal(0, CoreCtx.BatchNumber);
+		}
+
+		[Fact]
+		public void ErrorsReachTheAppHandlers()
+		{
+			var shown = new List<Exception>();
+			var error = new InvalidOperationException("lost");
+			CoreCtx.SetOnException(shown.Add);
+			CoreCtx.ShowException(error);
+
+			var previous = ErrorManager.ErrorAction;
+			ErrorManager.ErrorAction = shown.Add;
+			try
+			{
+				ErrorManager.ShowError(error);
+			}
+			finally
+			{
+				ErrorManager.ErrorAction = previous;
+			}
+
+			Assert.Equal(new[] { error, error }, shown);
+		}
+
+		[Fact]
+		public void LogLinesAreDatedAndAppendedOrReset()
+		{
+			var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DALSATIX", Path.GetFileName(Application.ExecutablePath));
+			CoreCtx.WriteLogMessage("TEST.LOG", "old", true);
+			CoreCtx.WriteLogMessage("TEST.LOG", "first", true);
+			CoreCtx.WriteLogMessage("TEST.LOG", "second");
+			CoreCtx.WriteInitLogMessage("init", true);
+
+			var lines = File.ReadAllLines(Path.Combine(folder, "TEST.LOG"));
+			Assert.Equal(2, lines.Length);
+			Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d --- first$", lines[0]);
+			Assert.EndsWith(" --- second", lines[1]);
+			Assert.EndsWith(" --- init", File.ReadAllLines(Path.Combine(folder, "WC8INIT.LOG")).Single());
+			File.Delete(Path.Combine(folder, "TEST.LOG"));
 		}
 
 		[Fact]

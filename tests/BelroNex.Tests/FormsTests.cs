@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Concurrent;
 using System.Drawing;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using BelroNex.Context;
 using BelroNex.Forms;
@@ -71,6 +74,8 @@ namespace BelroNex.Tests
 				Initalize();
 			}
 
+			public void Tab() => NextTab(Edit, Next);
+
 			public Color PaintedAt(int x, int y)
 			{
 				using var bmp = new Bitmap(22, 22);
@@ -110,6 +115,84 @@ namespace BelroNex.Tests
 			{
 				AppCtx.SetDocCtx(null);
 			}
+		}
+
+		[Fact]
+		public void BaseFormTakesEditFontFromKernel()
+		{
+			Site.StartApp();
+			using var site = new Site();
+			using var doc = site.Open();
+			AppCtx.SetDocCtx(doc);
+			try
+			{
+				using var form = new ToolForm();
+				var size = BaseForm.GetEditFontSize("Microsoft Sans Serif", "Verdana", 8.25f);
+				using var reference = new TextBox { Font = new Font("Microsoft Sans Serif", 8.25f) };
+				using var edit = new TextBox { Font = new Font("Verdana", size) };
+
+				Assert.InRange(size, 1f, 20.1f);
+				Assert.True(edit.Height <= reference.Height);
+				Assert.Equal(size, form.Edit.Font.Size);
+				Assert.Equal(size, form.Grid.Font.Size);
+				Assert.NotEqual(size, form.Next.Font.Size);
+			}
+			finally
+			{
+				AppCtx.SetDocCtx(null);
+			}
+		}
+
+		[Fact]
+		public void BaseFormTabsInvokesAndOffersLanguages()
+		{
+			Site.StartApp();
+			using var site = new Site();
+			using var doc = site.Open();
+			AppCtx.SetDocCtx(doc);
+			try
+			{
+				using var form = new ToolForm();
+				form.Show();
+				form.Edit.Text = "ab";
+				form.Tab();
+				Assert.Equal(0, form.Next.SelectionLength);
+				form.Edit.Text = "abc";
+				form.Tab();
+				Assert.Equal(4, form.Next.SelectionLength);
+
+				var threads = new ConcurrentBag<int>();
+				form.InvokeOrNot(() => threads.Add(Thread.CurrentThread.ManagedThreadId));
+				var worker = Task.Run(() => form.InvokeOrNot(() => threads.Add(Thread.CurrentThread.ManagedThreadId)));
+				while (!worker.IsCompleted)
+					Application.DoEvents();
+				Assert.Equal(new[] { Thread.CurrentThread.ManagedThreadId }, threads.Distinct());
+				Assert.Equal(2, threads.Count);
+
+				Assert.Null(form.FormLanguage);
+				Assert.False(form.EnableLocalization);
+				Assert.False(new BaseControl().EnableLocalization);
+				var languages = new MyCultureInfoConverter().GetStandardValues(null).Cast<CultureInfo>().Select(c => c.Name);
+				Assert.Equal(new[] { "", "de", "es", "fr", "nl" }, languages.OrderBy(n => n));
+			}
+			finally
+			{
+				AppCtx.SetDocCtx(null);
+			}
+		}
+
+		[Fact]
+		public void ErrorInfoComparesPrintsAndDeconstructs()
+		{
+			var info = new ErrorInfo("disk full", "err", "out");
+			var (message, error, console) = info;
+
+			Assert.Equal(("disk full", "err", "out"), (message, error, console));
+			Assert.True(info == new ErrorInfo("disk full", "err", "out"));
+			Assert.True(info != new ErrorInfo("disk full", "err", ""));
+			Assert.Equal(new ErrorInfo("disk full", "err", "out").GetHashCode(), info.GetHashCode());
+			Assert.False(info.Equals("disk full"));
+			Assert.Equal("ErrorInfo { ErrorMessage = disk full, ErrorOutput = err, ConsoleOutput = out }", info.ToString());
 		}
 	}
 }

@@ -1,5 +1,5 @@
 /* Stand-in for the WebCreator core bundle (wccore.js), built by the product's own web build apart from this library:
-   the cookie acceptance that lmcookiesbanner.js calls on every published page. */
+   the cookie acceptance that the cookie banner script calls on every published page. */
 var CookieAcceptation = {
 	options: null,
 	accepted: null,

@@ -16,15 +16,22 @@ namespace BelroNex.Tests
 {
 	public class DocumentTests
 	{
+		/// <summary>Opens the page with Text1 selected, counting the text toolbar's refreshes</summary>
+		private static DocumentContext OpenWithText(Site site, Action refreshed)
+		{
+			var doc = site.Open();
+			doc.MustRefreshTextToolBar += (s, e) => refreshed();
+			doc.Kernel.Inner.Select("Text1");
+			doc.OnSelectionChanged(doc.GetListNameSelect());
+			return doc;
+		}
+
 		[Fact]
 		public void TextToolbarBoldTogglesSelectedObjectAndRefreshesToolbar()
 		{
 			using var site = new Site();
-			using var doc = site.Open();
 			var refreshed = 0;
-			doc.MustRefreshTextToolBar += (s, e) => refreshed++;
-			doc.Kernel.Inner.Select("Text1");
-			doc.OnSelectionChanged(doc.GetListNameSelect());
+			using var doc = OpenWithText(site, () => refreshed++);
 
 			doc.Text.TextBold_PressedChanged(null, EventArgs.Empty);
 
@@ -120,11 +127,8 @@ namespace BelroNex.Tests
 		public void TextToolbarHandlerSetsItsFormat(string handler, int format, string value)
 		{
 			using var site = new Site();
-			using var doc = site.Open();
 			var refreshed = 0;
-			doc.MustRefreshTextToolBar += (s, e) => refreshed++;
-			doc.Kernel.Inner.Select("Text1");
-			doc.OnSelectionChanged(doc.GetListNameSelect());
+			using var doc = OpenWithText(site, () => refreshed++);
 
 			typeof(TextContext).GetMethod(handler).Invoke(doc.Text, new object[] { null, EventArgs.Empty });
 
@@ -137,11 +141,8 @@ namespace BelroNex.Tests
 		public void TextToolbarSkipsWhileUpdatingAndWithoutSelection()
 		{
 			using var site = new Site();
-			using var doc = site.Open();
 			var refreshed = 0;
-			doc.MustRefreshTextToolBar += (s, e) => refreshed++;
-			doc.Kernel.Inner.Select("Text1");
-			doc.OnSelectionChanged(doc.GetListNameSelect());
+			using var doc = OpenWithText(site, () => refreshed++);
 
 			using (doc.UpdateToolbar.Start())
 			{

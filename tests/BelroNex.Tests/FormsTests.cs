@@ -84,8 +84,8 @@ namespace BelroNex.Tests
 			}
 		}
 
-		[Fact]
-		public void FlatButtonPaintsImageHoverDisabledAndFocus()
+		/// <summary>Shows a tool form in an open document, the current one</summary>
+		private static void ShowToolForm(Action<ToolForm> test)
 		{
 			Site.StartApp();
 			using var site = new Site();
@@ -95,7 +95,19 @@ namespace BelroNex.Tests
 			{
 				using var form = new ToolForm();
 				form.Show();
+				test(form);
+			}
+			finally
+			{
+				AppCtx.SetDocCtx(null);
+			}
+		}
 
+		[Fact]
+		public void FlatButtonPaintsImageHoverDisabledAndFocus()
+		{
+			ShowToolForm(form =>
+			{
 				Assert.Equal(Color.Red.ToArgb(), form.PaintedAt(2, 2).ToArgb());
 				Assert.Equal(SystemColors.Control.ToArgb(), form.PaintedAt(19, 19).ToArgb());
 				Assert.NotEqual(SystemColors.ControlDark.ToArgb(), form.PaintedAt(1, 1).ToArgb());
@@ -110,23 +122,14 @@ namespace BelroNex.Tests
 
 				form.Button.Enabled = false;
 				Assert.Equal(Color.FromArgb(151, 151, 151).ToArgb(), form.PaintedAt(2, 2).ToArgb());
-			}
-			finally
-			{
-				AppCtx.SetDocCtx(null);
-			}
+			});
 		}
 
 		[Fact]
 		public void BaseFormTakesEditFontFromKernel()
 		{
-			Site.StartApp();
-			using var site = new Site();
-			using var doc = site.Open();
-			AppCtx.SetDocCtx(doc);
-			try
+			ShowToolForm(form =>
 			{
-				using var form = new ToolForm();
 				var size = BaseForm.GetEditFontSize("Microsoft Sans Serif", "Verdana", 8.25f);
 				using var reference = new TextBox { Font = new Font("Microsoft Sans Serif", 8.25f) };
 				using var edit = new TextBox { Font = new Font("Verdana", size) };
@@ -136,24 +139,14 @@ namespace BelroNex.Tests
 				Assert.Equal(size, form.Edit.Font.Size);
 				Assert.Equal(size, form.Grid.Font.Size);
 				Assert.NotEqual(size, form.Next.Font.Size);
-			}
-			finally
-			{
-				AppCtx.SetDocCtx(null);
-			}
+			});
 		}
 
 		[Fact]
 		public void BaseFormTabsInvokesAndOffersLanguages()
 		{
-			Site.StartApp();
-			using var site = new Site();
-			using var doc = site.Open();
-			AppCtx.SetDocCtx(doc);
-			try
+			ShowToolForm(form =>
 			{
-				using var form = new ToolForm();
-				form.Show();
 				form.Edit.Text = "ab";
 				form.Tab();
 				Assert.Equal(0, form.Next.SelectionLength);
@@ -174,11 +167,7 @@ namespace BelroNex.Tests
 				Assert.False(new BaseControl().EnableLocalization);
 				var languages = new MyCultureInfoConverter().GetStandardValues(null).Cast<CultureInfo>().Select(c => c.Name);
 				Assert.Equal(new[] { "", "de", "es", "fr", "nl" }, languages.OrderBy(n => n));
-			}
-			finally
-			{
-				AppCtx.SetDocCtx(null);
-			}
+			});
 		}
 
 		[Fact]

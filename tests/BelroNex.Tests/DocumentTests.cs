@@ -240,9 +240,7 @@ namespace BelroNex.Tests
 		[Fact]
 		public void SaveErrorGoesToShowExceptionAfterProjectIsSaved()
 		{
-			Site.StartApp();
-			var shown = new List<Exception>();
-			CoreCtx.SetOnException(shown.Add);
+			var shown = Site.StartApp();
 			using var site = new Site();
 			using var doc = site.Open();
 			doc.Project.startPage = "home.html";
@@ -296,9 +294,7 @@ namespace BelroNex.Tests
 		[Fact]
 		public void OtherBrowsersGetThePageAndEdgeGoesThroughCmd()
 		{
-			Site.StartApp();
-			var shown = new List<Exception>();
-			CoreCtx.SetOnException(shown.Add);
+			var shown = Site.StartApp();
 			using var site = new Site();
 			var page = site.Write("web/other.html", "");
 

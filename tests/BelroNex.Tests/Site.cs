@@ -22,13 +22,19 @@ namespace BelroNex.Tests
 		public readonly List<Exception> Errors = new List<Exception>();
 		public readonly Window Form = new Window();
 
-		/// <summary>Starts the library as an app does: product identity, licence, settings, app context</summary>
-		public static void StartApp(bool mobile = false)
+		/// <summary>
+		/// Starts the library as an app does: product identity, licence, error handler, settings, app context.
+		/// Gives the exceptions shown from then on (no message box waits for a click).
+		/// </summary>
+		public static List<Exception> StartApp(bool mobile = false)
 		{
+			var shown = new List<Exception>();
 			CoreCtx.Initialize(mobile, typeof(CoreCtx).Assembly);
 			CoreCtx.SetLicense(new CLMLicence());
+			CoreCtx.SetOnException(shown.Add);
 			if (AppCtx.TaskManager == null)
 				AppCtx.Initialize("en-US", ConfigFile.Read());
+			return shown;
 		}
 
 		/// <summary>Waits for the app's task queue to run dry</summary>

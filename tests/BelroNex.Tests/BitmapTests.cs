@@ -56,16 +56,24 @@ namespace BelroNex.Tests
 			bmp.Export(Path.Combine(site.Root, "red.jpg"), ImageFormat.Jpeg);
 			Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(Path.Combine(site.Root, "red.jpg")).Take(2));
 
+			// the 4x2 tile at offset (-2, -1) shows only its last 2x1 corner
+			using var mosaic = new Bitmap(20, 20);
+			using (var g = Graphics.FromImage(mosaic))
+				Assert.True(bmp.DrawMosaic(g, -2, -1, 1, 1));
+			Assert.Equal(Color.Red.ToArgb(), Pixel(mosaic, 1, 0));
+			Assert.Equal(0, mosaic.GetPixel(2, 0).A);
+			Assert.Equal(0, mosaic.GetPixel(1, 1).A);
+			using (var g = Graphics.FromImage(mosaic))
+				bmp.DrawMosaic(g, 0, 0, 20, 20);
+			Assert.All(new[] { new Point(3, 3), new Point(13, 6), new Point(18, 18) }, p => Assert.Equal(Color.Red.ToArgb(), Pixel(mosaic, p.X, p.Y)));
+
 			bmp.BitmapResize(8, 4);
 			var rect = new Rectangle();
 			bmp.GetBmpBestFitRect(16, 16, ref rect);
 			Assert.Equal(new Rectangle(0, 4, 16, 8), rect);
 			using var canvas = new Bitmap(16, 16);
 			using (var g = Graphics.FromImage(canvas))
-			{
 				bmp.DrawBestFit(g, 0, 0, 16, 16);
-				Assert.True(bmp.DrawMosaic(g, 0, 0, 16, 16));
-			}
 			Assert.Equal(0, canvas.GetPixel(8, 2).A);
 			Assert.Equal(Color.Red.ToArgb(), Pixel(canvas, 8, 8));
 

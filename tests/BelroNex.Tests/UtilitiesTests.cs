@@ -184,6 +184,14 @@ namespace BelroNex.Tests
 			Assert.Throws<ObjectDisposedException>(Enqueue("page", ct => Task.CompletedTask));
 			Assert.Throws<ArgumentOutOfRangeException>(() => new KeyedTaskManager(maxGlobalParallelism: 0));
 			Assert.Throws<ArgumentOutOfRangeException>(() => new KeyedTaskManager(countsChangedMinIntervalMs: -1));
+
+			// two of the three still wait for the global gate when the manager stops
+			using var gated = new KeyedTaskManager(maxGlobalParallelism: 1);
+			var tasks = new[] { "a", "b", "c" }.Select(id => gated.Enqueue(id, ct => Task.Delay(300, ct))).ToArray();
+			await Task.Delay(100);
+			gated.StopAndCancel();
+			await Task.WhenAll(tasks);
+			Assert.Equal((0, 0), (gated.Queued, gated.Running));
 		}
 
 		[Fact]

@@ -46,11 +46,13 @@ namespace BelroNex
         private async Task RunAsync(string id, Func<CancellationToken, Task> work)
         {
             Entry entry = null;
+            bool globalTaken = false, started = false;
             try
             {
                 // 1) Parallélisme global (si configuré)
                 if (_globalGate != null)
                     await _globalGate.WaitAsync(_cts.Token).ConfigureAwait(false);
+                globalTaken = _globalGate != null;
 
                 // 2) Verrou par id (sérialisation)
                 entry = _locks.GetOrAdd(id, _ => new Entry());
@@ -61,6 +63,7 @@ namespace BelroNex
                     // On sort du mode "queued" au profit de "running".
                     Interlocked.Decrement(ref _queued);
                     Interlocked.Increment(ref _running);
+                    started = true;
                     RaiseCountsChanged();
 
                     await work(_cts.Token).ConfigureAwait(false);
@@ -74,7 +77,12 @@ namespace BelroNex
             }
             catch (OperationCanceledException) when (_cts.IsCancellationRequested)
             {
-                // arrêt normal
+                // arrêt normal ; une tâche annulée avant son départ quitte la file
+                if (!started)
+                {
+                    Interlocked.Decrement(ref _queued);
+                    RaiseCountsChanged();
+                }
             }
             finally
             {
@@ -86,7 +94,8 @@ namespace BelroNex
                 }
                 finally
                 {
-                    _globalGate?.Release();
+                    if (globalTaken)
+                        _globalGate.Release();
                 }
             }
         }

@@ -847,9 +847,9 @@ namespace BelroNex.Context.Pages
                 do
                 {
                     y += dy;
-                    if ((offsetx + x + dx == 0) && (offsety + y + dy == 0))
+                    if ((offsetx + x + dx > 0) && (offsety + y + dy > 0))
                     {
-                        Draw(gc, offsetx, offsety);
+                        Draw(gc, offsetx + x, offsety + y);
                     }
                 } while (y + dy < h);
             } while (x + dx < w);

@@ -126,14 +126,14 @@ namespace BelroNex
 
 			//Read version from file
 			string versionString = System.Diagnostics.FileVersionInfo.GetVersionInfo(_executablePath).ProductVersion;
-			if (versionString.ToLower().Contains("beta"))
+			if (versionString.IndexOf("BETA #", StringComparison.OrdinalIgnoreCase) >= 0)
 			{
 				//get beta number and create versions to have 8.x BETA [10]
-				var betaNumber = int.Parse(versionString.Substring(versionString.IndexOf("BETA #") + "BETA #".Length));
+				var betaNumber = int.Parse(versionString.Substring(versionString.IndexOf("BETA #", StringComparison.OrdinalIgnoreCase) + "BETA #".Length));
 				_betaSuffix = $" BETA [{betaNumber}]";
 				_versionTag = "BETA" + betaNumber;
 			}
-			_productVersion = versionString + _betaSuffix;
+			_productVersion += _betaSuffix;
 
 			//Initialize ressource locator
 			_resManString = new System.Resources.ResourceManager("LorroRixProAppRes11.strings", mainAssembly);

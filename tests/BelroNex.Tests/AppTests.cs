@@ -25,7 +25,7 @@ namespace BelroNex.Tests
 
 			Site.StartApp();
 			Assert.Equal("DALSATIX WebCreator 8", CoreCtx.ProductName);
-			Assert.Equal(FileVersionInfo.GetVersionInfo(Application.ExecutablePath).ProductVersion, CoreCtx.ProductVersion);
+			Assert.Equal("8.x", CoreCtx.ProductVersion);
 			Assert.Equal(typeof(CoreCtx).Assembly.GetName().Version.ToString().Replace(".", ""), CoreCtx.VersionTag);
 			Assert.Equal("", CoreCtx.BetaSuffix);
 			Assert.Equal("WebCreator", CoreCtx.ResManApp.GetString("RES_APPNAME"));
@@ -51,7 +51,7 @@ namespace BelroNex.Tests
 				var output = app.StandardOutput.ReadToEnd();
 				app.WaitForExit();
 
-				Assert.Equal("8.0.1 BETA #12 BETA [12]| BETA [12]|BETA12", output);
+				Assert.Equal("8.x BETA [12]| BETA [12]|BETA12", output);
 			}
 			finally
 			{

@@ -312,7 +312,7 @@ namespace BelroNex.Tests
 
 			var url = doc.GetMobileViewerURL();
 
-			Assert.Equal("file:///" + site.Web + "LMMobilePreview.html?link=file:///" + site.Web + "index.html", url);
+			Assert.Equal("file:///" + site.Web + "LMMobilePreview.html?link=" + Uri.EscapeDataString("file:///" + site.Web + "index.html"), url);
 			Assert.Equal(2, doc.Document.Mode);
 		}
 

@@ -70,9 +70,9 @@ namespace BelroNex.Tests
 
 			finder.CleanEmptyFolders();
 
-			Assert.Equal(2, finder.m_countautodeletefolders);
+			Assert.Equal(3, finder.m_countautodeletefolders);
 			Assert.False(Directory.Exists(Path.Combine(site.Web, "old")));
-			Assert.False(Directory.Exists(Path.Combine(site.Web, "older", "inner")));
+			Assert.False(Directory.Exists(Path.Combine(site.Web, "older")));
 			Assert.True(Directory.Exists(Path.Combine(site.Web, "img")));
 		}
 	}

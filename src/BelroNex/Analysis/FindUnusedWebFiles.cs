@@ -118,7 +118,7 @@ namespace BelroNex.Analysis
             catch (Exception ex)
             {
                 CoreCtx.DebugLog("CheckFile " + fileName + " " + ex);
-                return;
+                throw; // an unread page may use any candidate: the list can't be trusted
             }
 
             // Take a snapshot of current candidates
@@ -168,21 +168,22 @@ namespace BelroNex.Analysis
             var files = startdir.GetFiles();
             var dirs = startdir.GetDirectories();
 
-            if (files.Length == 0 && dirs.Length == 0)
+            // subfolders first, so a folder left empty by them goes too
+            foreach (DirectoryInfo di in dirs)
+                CleanEmptyFolders2(di);
+
+            if (files.Length == 0 && startdir.GetDirectories().Length == 0)
             {
                 try
                 {
-                    m_countautodeletefolders++;
                     startdir.Delete();
+                    m_countautodeletefolders++;
                 }
                 catch (Exception ex)
                 {
                     CoreCtx.DebugLog("CleanEmptyFolders2 " + startdir.FullName + " " + ex);
                 }
             }
-
-            foreach (DirectoryInfo di in dirs)
-                CleanEmptyFolders2(di);
         }
 
         public void MountList()

@@ -501,7 +501,7 @@ namespace BelroNex.Context
 
 			//add link parameter
 			path = "file:///" + path.Replace("\\", "/");
-			return tmpPath + "?link=" + path;
+			return tmpPath + "?link=" + Uri.EscapeDataString(path);
 		}
 		/// <summary>
 		/// Use current published HTML page and open it to a browser

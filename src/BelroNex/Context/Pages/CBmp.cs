@@ -84,10 +84,8 @@ namespace BelroNex.Context.Pages
                 int longueur = (int)fic.Length;
                 byte[] file = new byte[longueur];
                 fic.Read(file, 0, longueur);
-                using (var memstream = new System.IO.MemoryStream(file))
-                {
-                    m_bmp = (Bitmap)Image.FromStream(memstream); // unlike new Bitmap, throws under mono too on an unknown format
-                }
+                var memstream = new System.IO.MemoryStream(file); // left open: the image reads from it as long as it lives
+                m_bmp = (Bitmap)Image.FromStream(memstream); // unlike new Bitmap, throws under mono too on an unknown format
             }
         }
 
@@ -100,9 +98,9 @@ namespace BelroNex.Context.Pages
 
             using (System.IO.FileStream fic = new System.IO.FileStream(fname, System.IO.FileMode.Create, System.IO.FileAccess.Write))
             {
-                if (format == ImageFormat.Bmp || format == ImageFormat.Emf || format == ImageFormat.Exif ||
-                    format == ImageFormat.Gif || format == ImageFormat.Icon || format == ImageFormat.Jpeg ||
-                    format == ImageFormat.Tiff || format == ImageFormat.Wmf)
+                if (format.Equals(ImageFormat.Bmp) || format.Equals(ImageFormat.Emf) || format.Equals(ImageFormat.Exif) ||
+                    format.Equals(ImageFormat.Gif) || format.Equals(ImageFormat.Icon) || format.Equals(ImageFormat.Jpeg) ||
+                    format.Equals(ImageFormat.Tiff) || format.Equals(ImageFormat.Wmf))
                 {
                     m_bmp.Save(fic, format);
                 }
@@ -326,6 +324,7 @@ namespace BelroNex.Context.Pages
                 }
             }
             gc.DrawImage(m_bmp, 0, 0, newW, newH);
+            gc.Dispose();
             m_bmp.Dispose();
             m_bmp = null;
             m_bmp = newbitmap;
@@ -373,6 +372,7 @@ namespace BelroNex.Context.Pages
             }
             catch
             {
+                m_datalock++;
                 return IntPtr.Zero;
             }
 
@@ -542,6 +542,7 @@ namespace BelroNex.Context.Pages
                         }
                         if (rectl.Width != widthmask || rectl.Height != heightmask)
                         {
+                            mask.bitmapmask.Dispose();
                             mask.bitmapmask = null;
                             mask.bits = IntPtr.Zero;
                         }
@@ -751,7 +752,7 @@ namespace BelroNex.Context.Pages
                     mk.bits = IntPtr.Zero;
                 }
             }
-            return (newbmp.GetCopyBitmap());
+            using (newbmp) return (newbmp.GetCopyBitmap());
         }
 
         public Bitmap RebuildPNGfromJPGND(int wdest, int hdest, CMask[] list, string src)
@@ -777,6 +778,7 @@ namespace BelroNex.Context.Pages
             int heightmask = mask.bitmapmask.Height;
             if (rectl.Width != widthmask || rectl.Height != heightmask)
             {
+                mask.bitmapmask.Dispose();
                 mask.bitmapmask = null;
                 return newbmp.m_bmp;
             }
@@ -812,7 +814,7 @@ namespace BelroNex.Context.Pages
             newbmp.Unlock();
             newbmp.Dispose();
             bmpNew.Unlock();
-            return (bmpNew.GetCopyBitmap());
+            using (bmpNew) return (bmpNew.GetCopyBitmap());
 
         }
 

@@ -50,6 +50,7 @@ namespace BelroNex.Context.Pages
                         {
                             Graphics gc = source.GetGraphics();
                             gc.DrawRectangle(Pens.Black, 0, 0, 249, 249);
+                            gc.Dispose();
                             return source;
                         }
                         else
@@ -60,6 +61,7 @@ namespace BelroNex.Context.Pages
                             Graphics gc = newbmp.GetGraphics();
                             source.Draw(gc, x, y, w, h);
                             gc.DrawRectangle(Pens.Black, 0, 0, 249, 249);
+                            source.Dispose();
                             source = null;
                             gc.Dispose();
                             return newbmp;
@@ -130,7 +132,7 @@ namespace BelroNex.Context.Pages
                     if (strLine.Equals("PAGE {", StringComparison.Ordinal))
                     {
                         strLine = await fic.ReadLineAsync().ConfigureAwait(false);
-                        logicalname = strLine.Replace("TT:", "");
+                        logicalname = strLine?.Replace("TT:", "") ?? "";
                         if (logicalname.Equals("NULL", StringComparison.Ordinal))
                         {
                             logicalname = "";
@@ -218,8 +220,8 @@ namespace BelroNex.Context.Pages
                 return;
             }
 
-            pi.LastWriteTime = fi.LastWriteTime;
             pi.m_logicalname = await GetLogicalPageName(pi.m_physiquename).ConfigureAwait(false);
+            pi.LastWriteTime = fi.LastWriteTime; // only once read, so a failed read is tried again
             pi.m_thumbnail = "";
 
             // recherche du plus grand type d'extension en premier png puis GIF

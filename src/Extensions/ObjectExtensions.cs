@@ -10,7 +10,7 @@ namespace BelroNex.Extensions
             var propTag = obj?.GetType().GetProperty("Tag");
             if (propTag == null)
             {
-                throw new NotImplementedException($"Type doesn't have a Tag property: {obj.GetType().Name}");
+                throw new NotImplementedException($"Type doesn't have a Tag property: {obj?.GetType().Name}");
             }
 
             return propTag.GetValue(obj) as T;

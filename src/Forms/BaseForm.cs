@@ -101,11 +101,13 @@ namespace BelroNex.Forms
             using var txtRef = new TextBox();
             using var txtInput = new TextBox();
 
-            txtRef.Font = new Font(RefFont, RefFontSize);
+            using var refFont = new Font(RefFont, RefFontSize); // a text box doesn't free its font
+            txtRef.Font = refFont;
             var i = 20f;
             for (; i >= 1; i -= 0.75f)
             {
-                txtInput.Font = new Font(EditFont, i);
+                using var font = new Font(EditFont, i);
+                txtInput.Font = font;
                 if (txtInput.Height <= txtRef.Height)
                 {
                     break;

@@ -65,6 +65,7 @@ namespace BelroNex.Tests
 		[InlineData("/site", "/abs/a.png", "/abs/a.png")]
 		[InlineData("/site", "NULL", "NULL")]
 		[InlineData("/site", "a.png", "a.png")]
+		[InlineData("/site", ".htaccess", "/site/.htaccess")]
 		public void AbsolutePathFromRelative(string basePath, string relative, string absolute) =>
 			Assert.Equal(absolute, PathUtilities.FileToAbsolutePath(basePath, relative));
 
@@ -73,6 +74,7 @@ namespace BelroNex.Tests
 		[InlineData(@"C:\site", "http://host/a.png", "http://host/a.png")]
 		[InlineData(@"C:\site", @"\\server\a.png", @"\\server\a.png")]
 		[InlineData("", @"C:\site\a.png", @"C:\site\a.png")]
+		[InlineData(@"C:\site", @"D:\other\a.png", @"D:\other\a.png")]
 		public void RelativePathFromAbsolute(string basePath, string absolute, string relative)
 		{
 			Assert.Equal(relative, PathUtilities.FileToRelativePath(basePath, absolute));
@@ -192,6 +194,14 @@ namespace BelroNex.Tests
 			gated.StopAndCancel();
 			await Task.WhenAll(tasks);
 			Assert.Equal((0, 0), (gated.Queued, gated.Running));
+
+			// disposed while one runs on past its token and two wait for the global gate
+			var disposed = new KeyedTaskManager(maxGlobalParallelism: 1);
+			tasks = new[] { "a", "b", "c" }.Select(id => disposed.Enqueue(id, ct => Task.Delay(300))).ToArray();
+			await Task.Delay(100);
+			disposed.Dispose();
+			await Task.WhenAll(tasks);
+			Assert.Equal((0, 0), (disposed.Queued, disposed.Running));
 		}
 
 		[Fact]

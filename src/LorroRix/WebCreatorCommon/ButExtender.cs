@@ -43,23 +43,26 @@ namespace BelroNex
                 return;
 
             Color background = Color.FromArgb(
-                SystemColors.Control.R - 15,
-                SystemColors.Control.G - 15,
-                SystemColors.Control.B - 15);
+                Math.Max(SystemColors.Control.R - 15, 0),
+                Math.Max(SystemColors.Control.G - 15, 0),
+                Math.Max(SystemColors.Control.B - 15, 0));
 
             e.Graphics.Clear(SystemColors.Control);
             if (_mouseover)
-                e.Graphics.FillRectangle(new SolidBrush(background), 1, 1, 19, 19);
+                using (var brush = new SolidBrush(background))
+                    e.Graphics.FillRectangle(brush, 1, 1, 19, 19);
 
             if (!_but.Enabled)
             {
                 if (_bmpdisable == null)
-                    CreateBitmapDisable(_but.ImageList.Images[_but.ImageIndex]);
+                    using (var image = _but.ImageList.Images[_but.ImageIndex]) // a new copy on each read
+                        CreateBitmapDisable(image);
                 e.Graphics.DrawImage(_bmpdisable, 2, 2);
             }
             else
             {
-                e.Graphics.DrawImage(_but.ImageList.Images[_but.ImageIndex], 2, 2);
+                using (var image = _but.ImageList.Images[_but.ImageIndex])
+                    e.Graphics.DrawImage(image, 2, 2);
             }
 
             if (_but.Focused)

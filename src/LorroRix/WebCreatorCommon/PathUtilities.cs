@@ -131,7 +131,7 @@ namespace BelroNex
             if (relativePath.Length < 2)
                 return relativePath;
 
-            string suffixOther = relativePath.Substring(2);
+            string suffixOther = relativePath; // a name such as .htaccess: nothing to strip
             if (string.IsNullOrEmpty(basePath))
                 return suffixOther;
 
@@ -217,6 +217,9 @@ namespace BelroNex
 
                 string relUri = Uri.UnescapeDataString(
                     baseUri.MakeRelativeUri(absUri).ToString());
+
+                if (relUri.Contains(":")) // another drive: no relative path
+                    return absolutePath;
 
                 // MakeRelativeUri uses '/' as a separator
                 string relPath = relUri.Replace('/', Path.DirectorySeparatorChar);

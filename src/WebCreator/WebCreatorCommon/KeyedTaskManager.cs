@@ -35,6 +35,7 @@ namespace BelroNex
 
             // On considère la tâche « en file » ici (avant attente de ressources).
             Interlocked.Increment(ref _queued);
+            Interlocked.Increment(ref _alive);
             RaiseCountsChanged();
 
             // On lance tout de suite un background worker qui gère l'ordonnancement.
@@ -55,8 +56,11 @@ namespace BelroNex
                 globalTaken = _globalGate != null;
 
                 // 2) Verrou par id (sérialisation)
-                entry = _locks.GetOrAdd(id, _ => new Entry());
-                Interlocked.Increment(ref entry.RefCount);
+                lock (_locks) // an entry is taken and left atomically, so no id ever has two
+                {
+                    entry = _locks.GetOrAdd(id, _ => new Entry());
+                    Interlocked.Increment(ref entry.RefCount);
+                }
                 await entry.Gate.WaitAsync(_cts.Token).ConfigureAwait(false);
                 try
                 {
@@ -89,13 +93,20 @@ namespace BelroNex
                 // Nettoyage de l'entrée si plus personne dessus et libération du parallélisme global
                 try
                 {
-                    if (entry != null && Interlocked.Decrement(ref entry.RefCount) == 0)
-                        _locks.TryRemove(id, out _);
+                    lock (_locks)
+                        if (entry != null && Interlocked.Decrement(ref entry.RefCount) == 0)
+                            _locks.TryRemove(id, out _);
                 }
                 finally
                 {
                     if (globalTaken)
                         _globalGate.Release();
+                    // the last task out after Dispose frees what it still used
+                    if (Interlocked.Decrement(ref _alive) == 0 && _disposed)
+                    {
+                        _globalGate?.Dispose();
+                        _cts.Dispose();
+                    }
                 }
             }
         }
@@ -133,7 +144,12 @@ namespace BelroNex
             long now = DateTime.UtcNow.Ticks;
             long last = Interlocked.Read(ref _lastCountsChangedTicks);
             if (last != 0 && (now - last) / TimeSpan.TicksPerMillisecond < _countsChangedMinIntervalMs)
+            {
+                // flush the pending change once the interval is over, even if no other change comes
+                if (Interlocked.Exchange(ref _countsChangedFlushing, 1) == 0)
+                    Task.Delay(_countsChangedMinIntervalMs).ContinueWith(_ => { Interlocked.Exchange(ref _countsChangedFlushing, 0); RaiseCountsChanged(); });
                 return;
+            }
 
             if (Interlocked.CompareExchange(ref _lastCountsChangedTicks, now, last) != last)
                 return;
@@ -149,6 +165,8 @@ namespace BelroNex
 
             _cts.Cancel();
 
+            if (Interlocked.CompareExchange(ref _alive, 0, 0) != 0)
+                return; // tasks still leaving use the gate and token: the last one frees them
             _globalGate?.Dispose();
             _cts.Dispose();
         }
@@ -168,9 +186,11 @@ namespace BelroNex
         private readonly int _countsChangedMinIntervalMs;
         private long _lastCountsChangedTicks;
         private int _countsChangedPending;
+        private int _countsChangedFlushing;
 
         private int _queued;
         private int _running;
-        private bool _disposed;
+        private int _alive; // enqueued tasks whose RunAsync hasn't returned
+        private volatile bool _disposed;
     }
 }

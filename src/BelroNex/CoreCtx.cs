@@ -126,10 +126,11 @@ namespace BelroNex
 
 			//Read version from file
 			string versionString = System.Diagnostics.FileVersionInfo.GetVersionInfo(_executablePath).ProductVersion;
-			if (versionString.IndexOf("BETA #", StringComparison.OrdinalIgnoreCase) >= 0)
+			var betaAt = versionString.IndexOf("BETA #", StringComparison.OrdinalIgnoreCase);
+			if (betaAt >= 0)
 			{
 				//get beta number and create versions to have 8.x BETA [10]
-				var betaNumber = int.Parse(versionString.Substring(versionString.IndexOf("BETA #", StringComparison.OrdinalIgnoreCase) + "BETA #".Length));
+				var betaNumber = int.Parse(versionString.Substring(betaAt + "BETA #".Length));
 				_betaSuffix = $" BETA [{betaNumber}]";
 				_versionTag = "BETA" + betaNumber;
 			}

@@ -101,12 +101,7 @@ namespace BelroNex
                 {
                     if (globalTaken)
                         _globalGate.Release();
-                    // the last task out after Dispose frees what it still used
-                    if (Interlocked.Decrement(ref _alive) == 0 && _disposed)
-                    {
-                        _globalGate?.Dispose();
-                        _cts.Dispose();
-                    }
+                    LeaveAlive();
                 }
             }
         }
@@ -164,9 +159,13 @@ namespace BelroNex
             _disposed = true;
 
             _cts.Cancel();
+            LeaveAlive();
+        }
 
-            if (Interlocked.CompareExchange(ref _alive, 0, 0) != 0)
-                return; // tasks still leaving use the gate and token: the last one frees them
+        // The gate and token are freed by the last of the manager and its tasks to leave
+        private void LeaveAlive()
+        {
+            if (Interlocked.Decrement(ref _alive) != 0) return;
             _globalGate?.Dispose();
             _cts.Dispose();
         }
@@ -190,7 +189,7 @@ namespace BelroNex
 
         private int _queued;
         private int _running;
-        private int _alive; // enqueued tasks whose RunAsync hasn't returned
-        private volatile bool _disposed;
+        private int _alive = 1; // the manager until disposed, and enqueued tasks whose RunAsync hasn't returned
+        private bool _disposed;
     }
 }

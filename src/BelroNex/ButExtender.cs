@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using System.Runtime.InteropServices;
 
 namespace BelroNex
 {
@@ -29,8 +28,8 @@ namespace BelroNex
                     Color c = _bmpdisable.GetPixel(i, j);
                     if (c.A != 0)
                     {
-                        int advg = (int)(c.R * 54d / 255d + c.G * 66d / 255d + c.B * 9d / 255d + 97d);
-                        c = Color.FromArgb(advg, advg, advg);
+                        int gray = (int)(c.R * 54d / 255d + c.G * 66d / 255d + c.B * 9d / 255d + 97d);
+                        c = Color.FromArgb(gray, gray, gray);
                         _bmpdisable.SetPixel(i, j, c);
                     }
                 }

@@ -19,7 +19,7 @@ namespace BelroNex
 
                 string folder = context.Kernel.Inner.WebPath;
                 bool blockJSFiles = context.License.IsValid(0) != 1;
-                string pres180File = Path.Combine(folder, "lmpres" + context.Kernel.Inner.versionTag + ".js");
+                string presFile = Path.Combine(folder, "lmpres" + context.Kernel.Inner.versionTag + ".js");
 
                 // Choisir le bon bundle
                 string bundleName = CoreCtx.IsMobile ? "mccore.js" : "wccore.js";
@@ -75,7 +75,7 @@ namespace BelroNex
                 byte[] bom = new byte[] { 0xEF, 0xBB, 0xBF };
                 byte[] contentBytes = Encoding.UTF8.GetBytes(sb.ToString());
 
-                using (var fs = new FileStream(pres180File, FileMode.Create, FileAccess.Write))
+                using (var fs = new FileStream(presFile, FileMode.Create, FileAccess.Write))
                 {
                     fs.Write(bom, 0, bom.Length);
                     fs.Write(contentBytes, 0, contentBytes.Length);

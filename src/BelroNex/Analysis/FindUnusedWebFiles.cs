@@ -46,12 +46,12 @@ namespace BelroNex.Analysis
 
             var needParsing = startdir.FullName == m_webPath + "jquery" || startdir.FullName == m_webPath + "jqueryMobile";
 
-            foreach (FileInfo g in startdir.GetFiles())
+            foreach (FileInfo file in startdir.GetFiles())
             {
-                if (g.Name == "lmplayer.swf" || g.Name == "sitemap.xml")
+                if (file.Name == "lmplayer.swf" || file.Name == "sitemap.xml")
                     continue;
 
-                CFile cf = new CFile { Name = g.Name };
+                CFile cf = new CFile { Name = file.Name };
 
                 try
                 {
@@ -62,18 +62,18 @@ namespace BelroNex.Analysis
                         int pos = cf.Name.ToLowerInvariant().IndexOf("_lmresized_", StringComparison.OrdinalIgnoreCase);
                         if (pos >= 0)
                         {
-                            var existingName = cf.Name.Substring(0, pos) + g.Extension;
+                            var existingName = cf.Name.Substring(0, pos) + file.Extension;
                             m_cfilesAssociation.TryAdd(cf.Name, existingName);
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    CoreCtx.DebugLog("TraverseFolders " + g.FullName + " " + ex);
+                    CoreCtx.DebugLog("TraverseFolders " + file.FullName + " " + ex);
                 }
 
-                cf.Filename = g.FullName;
-                var ext = g.Extension.ToLowerInvariant();
+                cf.Filename = file.FullName;
+                var ext = file.Extension.ToLowerInvariant();
                 switch (ext)
                 {
                     case ".css":
@@ -112,8 +112,8 @@ namespace BelroNex.Analysis
             string fileContent;
             try
             {
-                using (var ficIn = new StreamReader(fileName, Encoding.UTF8))
-                    fileContent = await ficIn.ReadToEndAsync();
+                using (var reader = new StreamReader(fileName, Encoding.UTF8))
+                    fileContent = await reader.ReadToEndAsync();
             }
             catch (Exception ex)
             {
@@ -160,17 +160,17 @@ namespace BelroNex.Analysis
         {
             m_countautodeletefolders = 0;
             DirectoryInfo di = new DirectoryInfo(m_webPath);
-            CleanEmptyFolders2(di);
+            CleanEmptyFolders(di);
         }
 
-        private void CleanEmptyFolders2(DirectoryInfo startdir)
+        private void CleanEmptyFolders(DirectoryInfo startdir)
         {
             var files = startdir.GetFiles();
             var dirs = startdir.GetDirectories();
 
             // subfolders first, so a folder left empty by them goes too
             foreach (DirectoryInfo di in dirs)
-                CleanEmptyFolders2(di);
+                CleanEmptyFolders(di);
 
             if (files.Length == 0 && startdir.GetDirectories().Length == 0)
             {
@@ -181,7 +181,7 @@ namespace BelroNex.Analysis
                 }
                 catch (Exception ex)
                 {
-                    CoreCtx.DebugLog("CleanEmptyFolders2 " + startdir.FullName + " " + ex);
+                    CoreCtx.DebugLog("CleanEmptyFolders " + startdir.FullName + " " + ex);
                 }
             }
         }

@@ -24,11 +24,11 @@ namespace BelroNex.Context
         {
             private FeaturesInfo(FileInfo iniFile)
             {
-                UseWc6Layout = ReadIniInit(iniFile, "features", "useWC6Layout", 0) == 1;
-                OpenRecentProjectOnStartup = ReadIniInit(iniFile, "features", "openRecentProjectOnStartup", 1) == 1;
-                MaximizeIeInPreviewMode = ReadIniInit(iniFile, "features", "maximizeIeInPreviewMode", 0) == 1;
-                CaptchaEnabled = ReadIniInit(iniFile, "DEV", "CaptchaEnabled", 0) == 1;
-                RemoveGras = ReadIniInit(iniFile, "special", "removegras", 0) == 1;
+                UseWc6Layout = ReadIniInt(iniFile, "features", "useWC6Layout", 0) == 1;
+                OpenRecentProjectOnStartup = ReadIniInt(iniFile, "features", "openRecentProjectOnStartup", 1) == 1;
+                MaximizeIeInPreviewMode = ReadIniInt(iniFile, "features", "maximizeIeInPreviewMode", 0) == 1;
+                CaptchaEnabled = ReadIniInt(iniFile, "DEV", "CaptchaEnabled", 0) == 1;
+                RemoveGras = ReadIniInt(iniFile, "special", "removegras", 0) == 1;
             }
 
             public bool UseWc6Layout { get; }
@@ -73,7 +73,7 @@ namespace BelroNex.Context
             return str;
         }
 
-        private static int ReadIniInit(FileInfo iniFile, string section, string key, int defaultValue)
+        private static int ReadIniInt(FileInfo iniFile, string section, string key, int defaultValue)
         {
             return int.Parse(ReadIniString(iniFile, section, key, defaultValue.ToString()));
         }

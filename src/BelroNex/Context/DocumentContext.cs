@@ -24,7 +24,7 @@ namespace BelroNex.Context
 			public BannerPageOptions BannerPage { get; set; } = new BannerPageOptions();
 			public IconOptions Icon { get; set; } = new IconOptions();
 			public string BackColor { get; set; }
-			public bool isMobile { get; set; }
+			public bool IsMobile { get; set; }
 		}
 
 		private class BannerPageOptions
@@ -147,7 +147,7 @@ namespace BelroNex.Context
 			try
 			{
 				SelectedNames = names;
-				FirstSelectedObject = names is(null) || names.Length == 0 ? null : Kernel.GetObjectFromName(names[0]);
+				FirstSelectedObject = names is null || names.Length == 0 ? null : Kernel.GetObjectFromName(names[0]);
 				SelectionChanged?.Invoke(this, new NamesEventArgs(names));
 			}
 			catch (Exception ex)
@@ -322,7 +322,7 @@ namespace BelroNex.Context
 							}
 
 							//set common properties
-							options.isMobile = CoreCtx.IsMobile;
+							options.IsMobile = CoreCtx.IsMobile;
 							options.Icon.Position = Project.CookieIconPosition;
 							options.Icon.Tooltip = Project.CookieIconTooltip;
 
@@ -355,7 +355,7 @@ namespace BelroNex.Context
 								options.BannerPage.Js.Replace("'", "\\'").Replace(Environment.NewLine, "\\n") + "','" +
 								options.BannerPage.Css.Replace("'", "\\'").Replace(Environment.NewLine, "\\n") + "','" +
 								options.BackColor + "'," +
-								options.isMobile.ToString().ToLower() + ");";
+								options.IsMobile.ToString().ToLower() + ");";
 		}
 
 		static void BuildHtml(string[] lines, CookiesOptions options)
@@ -432,7 +432,7 @@ namespace BelroNex.Context
 			{
 				//read css file
 				lines = File.ReadAllLines(cssPath);
-				var SkipTheFFirst = false;
+				var idFound = false;
 				var currentId = "";
 				foreach (var line in lines)
 				{
@@ -448,10 +448,10 @@ namespace BelroNex.Context
 						currentLine = currentLine
 							.Replace("#" + currentId, "#LmCookiesBanner_" + currentId)
 							.Replace("-" + currentId, "-LmCookiesBanner_" + currentId);
-						SkipTheFFirst = true;
+						idFound = true;
 					}
 					// Check if the line continue the last ID (for a nested for example)
-					else if (SkipTheFFirst)
+					else if (idFound)
 					{
 						currentLine = currentLine
 							.Replace("#" + currentId, "#LmCookiesBanner_" + currentId)
@@ -494,14 +494,14 @@ namespace BelroNex.Context
             if (string.IsNullOrEmpty(path))
 	            return string.Empty;
 
-            var hmlFI = new FileInfo(path);
-            var execPath = Path.Combine(hmlFI.Directory.FullName, "LMMobilePreview.html");
+            var htmlFile = new FileInfo(path);
+            var viewerPath = Path.Combine(htmlFile.Directory.FullName, "LMMobilePreview.html");
 
-			var tmpPath = "file:///" + execPath.Replace("\\", "/");
+			var viewerUrl = "file:///" + viewerPath.Replace("\\", "/");
 
 			//add link parameter
 			path = "file:///" + path.Replace("\\", "/");
-			return tmpPath + "?link=" + Uri.EscapeDataString(path);
+			return viewerUrl + "?link=" + Uri.EscapeDataString(path);
 		}
 		/// <summary>
 		/// Use current published HTML page and open it to a browser

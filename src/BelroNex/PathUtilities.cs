@@ -19,27 +19,27 @@ namespace BelroNex
                 return GFL_UNKNOWN;
 
             if (filename.StartsWith("ftp://", StringComparison.OrdinalIgnoreCase))
-                return PathUtilities.GFL_FTP;
+                return GFL_FTP;
             if (filename.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
-                return PathUtilities.GFL_HTTP;
+                return GFL_HTTP;
             if (filename.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-                return PathUtilities.GFL_HTTPS;
+                return GFL_HTTPS;
             if (filename.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase))
-                return PathUtilities.GFL_EMAIL;
+                return GFL_EMAIL;
             if (filename.StartsWith("javascript:", StringComparison.OrdinalIgnoreCase))
-                return PathUtilities.GFL_JAVASCRIPT;
+                return GFL_JAVASCRIPT;
             if (filename.StartsWith("tel:", StringComparison.OrdinalIgnoreCase))
-                return PathUtilities.GFL_PHONE;
+                return GFL_PHONE;
             if (filename.IndexOf("://", StringComparison.Ordinal) > 0)
-                return PathUtilities.GFL_URL;
+                return GFL_URL;
             if (filename.StartsWith(@"\\"))
-                return PathUtilities.GFL_UNC;
+                return GFL_UNC;
             if (filename.Length >= 2 && filename[1] == ':') // c: d: etc. 
                 return GFL_LOCAL;
             if (filename.StartsWith(@".\") || filename.StartsWith(@"..\") || !filename.Contains("://"))
-                return PathUtilities.GFL_LOCAL;
+                return GFL_LOCAL;
 
-            return PathUtilities.GFL_UNKNOWN;
+            return GFL_UNKNOWN;
         }
 
         #region Constants
@@ -131,11 +131,11 @@ namespace BelroNex
             if (relativePath.Length < 2)
                 return relativePath;
 
-            string suffixOther = relativePath; // a name such as .htaccess: nothing to strip
+            // a name such as .htaccess: nothing to strip
             if (string.IsNullOrEmpty(basePath))
-                return suffixOther;
+                return relativePath;
 
-            return CombineAndFullPath(basePath, suffixOther);
+            return CombineAndFullPath(basePath, relativePath);
         }
 
         private static string CombineAndFullPath(string basePath, string suffix)

@@ -67,11 +67,11 @@ namespace BelroNex.Forms
             private readonly bool PrintMembers(StringBuilder builder)
             {
                 builder.Append("ErrorMessage = ");
-                builder.Append((object)this.ErrorMessage);
+                builder.Append(this.ErrorMessage);
                 builder.Append(", ErrorOutput = ");
-                builder.Append((object)this.ErrorOutput);
+                builder.Append(this.ErrorOutput);
                 builder.Append(", ConsoleOutput = ");
-                builder.Append((object)this.ConsoleOutput);
+                builder.Append(this.ConsoleOutput);
                 return true;
             }
 
@@ -94,7 +94,7 @@ namespace BelroNex.Forms
 
             public override readonly bool Equals(object obj)
             {
-                return obj is ErrorInfo && Equals((ErrorInfo)obj);
+                return obj is ErrorInfo other && Equals(other);
             }
 
             public readonly bool Equals(ErrorInfo other)

@@ -17,10 +17,8 @@ namespace BelroNex.Context
 
         public string[] GetListNameSelect()
         {
-            object oListName = null;
-            m_kernel.GetListNameSelect(out oListName);
-            var listname = (string[])oListName;
-            return listname;
+            m_kernel.GetListNameSelect(out object names);
+            return (string[])names;
         }
 
         public void DestroyTempKernel(CLMKernel kernel)
@@ -31,9 +29,8 @@ namespace BelroNex.Context
 
         public CLMObject GetObjectFromName(string name)
         {
-            object objLmskel = null;
-            m_kernel.GetObjectFromName(name, out objLmskel);
-            return (CLMObject)objLmskel;
+            m_kernel.GetObjectFromName(name, out object obj);
+            return (CLMObject)obj;
         }
 
         public CLMObject GetSelectedObject()
@@ -43,7 +40,7 @@ namespace BelroNex.Context
       
         public LMHypPageWRP11.CLMPage GetPageObject()
         {
-            return (LMHypPageWRP11.CLMPage)(object)GetObjectFromName(m_kernel.GetPageObjectName());
+            return (LMHypPageWRP11.CLMPage)GetObjectFromName(m_kernel.GetPageObjectName());
         }
 
 
@@ -67,10 +64,10 @@ namespace BelroNex.Context
             m_kernel.SetLockStateToObject(name, state ? -1 : 0);
         }
 
-        public void PushUndoModifyObject<T>(T m_page, bool v)
+        public void PushUndoModifyObject<T>(T obj, bool v)
         {
-            object pageobjpage = m_page;
-            m_kernel.PushUndoModifyObject(ref pageobjpage, v);
+            object objRef = obj;
+            m_kernel.PushUndoModifyObject(ref objRef, v);
         }
 
         #region IDisposable Support

@@ -79,12 +79,12 @@ namespace BelroNex.Context.Pages
 
         private void LoadViaMicrosoft(string fname)
         {
-            using (System.IO.FileStream fic = new System.IO.FileStream(fname, System.IO.FileMode.Open, System.IO.FileAccess.Read))
+            using (System.IO.FileStream stream = new System.IO.FileStream(fname, System.IO.FileMode.Open, System.IO.FileAccess.Read))
             {
-                int longueur = (int)fic.Length;
-                byte[] file = new byte[longueur];
-                fic.Read(file, 0, longueur);
-                var memstream = new System.IO.MemoryStream(file); // left open: the image reads from it as long as it lives
+                int length = (int)stream.Length;
+                byte[] bytes = new byte[length];
+                stream.Read(bytes, 0, length);
+                var memstream = new System.IO.MemoryStream(bytes); // left open: the image reads from it as long as it lives
                 m_bmp = (Bitmap)Image.FromStream(memstream); // unlike new Bitmap, throws under mono too on an unknown format
             }
         }
@@ -96,19 +96,19 @@ namespace BelroNex.Context.Pages
                 return;
             }
 
-            using (System.IO.FileStream fic = new System.IO.FileStream(fname, System.IO.FileMode.Create, System.IO.FileAccess.Write))
+            using (System.IO.FileStream stream = new System.IO.FileStream(fname, System.IO.FileMode.Create, System.IO.FileAccess.Write))
             {
                 if (format.Equals(ImageFormat.Bmp) || format.Equals(ImageFormat.Emf) || format.Equals(ImageFormat.Exif) ||
                     format.Equals(ImageFormat.Gif) || format.Equals(ImageFormat.Icon) || format.Equals(ImageFormat.Jpeg) ||
                     format.Equals(ImageFormat.Tiff) || format.Equals(ImageFormat.Wmf))
                 {
-                    m_bmp.Save(fic, format);
+                    m_bmp.Save(stream, format);
                 }
                 else
                 {
-                    m_bmp.Save(fic, ImageFormat.Png);
+                    m_bmp.Save(stream, ImageFormat.Png);
                 }
-                fic.Flush();
+                stream.Flush();
             }
         }
 
@@ -149,7 +149,6 @@ namespace BelroNex.Context.Pages
                 m_bmp.Dispose();
                 m_bmp = null;
             }
-            m_bmp = null;
         }
 
         // Dispose interface for IDisposable
@@ -326,7 +325,6 @@ namespace BelroNex.Context.Pages
             gc.DrawImage(m_bmp, 0, 0, newW, newH);
             gc.Dispose();
             m_bmp.Dispose();
-            m_bmp = null;
             m_bmp = newbitmap;
         }
 

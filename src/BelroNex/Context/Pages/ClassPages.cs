@@ -62,7 +62,6 @@ namespace BelroNex.Context.Pages
                             source.Draw(gc, x, y, w, h);
                             gc.DrawRectangle(Pens.Black, 0, 0, 249, 249);
                             source.Dispose();
-                            source = null;
                             gc.Dispose();
                             return newbmp;
                         }
@@ -225,19 +224,19 @@ namespace BelroNex.Context.Pages
             pi.m_thumbnail = "";
 
             // recherche du plus grand type d'extension en premier png puis GIF
-            string thumbtail = fi.DirectoryName + @"\~tn_" +
+            string thumbnail = fi.DirectoryName + @"\~tn_" +
                                fi.Name.Replace(".pag", ".png");
-            if (File.Exists(thumbtail))
+            if (File.Exists(thumbnail))
             {
-                pi.m_thumbnail = thumbtail;
+                pi.m_thumbnail = thumbnail;
             }
             else
             {
-                thumbtail = fi.DirectoryName + @"\~tn_" +
+                thumbnail = fi.DirectoryName + @"\~tn_" +
                             fi.Name.Replace(".pag", ".gif");
-                if (File.Exists(thumbtail))
+                if (File.Exists(thumbnail))
                 {
-                    pi.m_thumbnail = thumbtail;
+                    pi.m_thumbnail = thumbnail;
                 }
             }
         }

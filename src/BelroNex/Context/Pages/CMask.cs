@@ -24,12 +24,7 @@ namespace BelroNex.Context.Pages
         // colors to make blends with.
         public CMaskColor maskcolor = new CMaskColor();
     }
-}
 
-
-
-namespace BelroNex.Context.Pages
-{
     public class CMaskColor : IDisposable
     {
         public double transparence;

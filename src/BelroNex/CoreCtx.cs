@@ -230,7 +230,7 @@ namespace BelroNex
 				var logMessage = String.Format("{0:yyyy-MM-dd HH:mm:ss} --- {1}{2}", DateTime.Now, msg, Environment.NewLine);
 
 				//write log file
-				FileMode fmode = reset ? FileMode.Create : FileMode.Append | FileMode.OpenOrCreate;
+				FileMode fmode = reset ? FileMode.Create : FileMode.Append;
 
 				using (var fs = new FileStream(logPath, fmode, FileAccess.Write, FileShare.Read))
 				{
